@@ -54,7 +54,7 @@ namespace TeaInstaller {
   }
 
   [Fact]
-  public void VerifyVendorRejectsOtherBytes() {
+  public void VerifyVendorAndInstallRejectOtherBytes() {
    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VBCable_AB_PackSetup.exe"), "not the vendor's installer");
    var system = new WindowsSystem();
    var output = new StringWriter();
