@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace TeaInstaller {
@@ -36,10 +37,7 @@ namespace TeaInstaller {
   [Fact]
   public void ProbeReadsTheDeviceTable() {
    var table = "Name\tPNPClass\tDeviceID\tStatus\tConfigManagerErrorCode\n";
-   foreach (var letter in new[] { "A", "B" })
-    table += "VB-Audio Virtual Cable " + letter + "\tMEDIA\tROOT\\MEDIA\\000" + letter + "\tOK\t0\n" +
-     "CABLE-" + letter + " Output (VB-Audio Virtual Cable " + letter + ")\tAudioEndpoint\tSWD\\MMDEVAPI\\{0.0.0.00000000}.{" + letter + "}\tOK\t0\n" +
-     "CABLE-" + letter + " Input (VB-Audio Virtual Cable " + letter + ")\tAudioEndpoint\tSWD\\MMDEVAPI\\{0.0.1.00000000}.{" + letter + "}\tOK\t0\n";
+   foreach (var d in Ready("A").Concat(Ready("B"))) table += d.Name + "\t" + d.Class + "\t" + d.Id + "\t" + d.Status + "\t" + d.Error + "\n";
    InFolder(table);
    Assert.Equal(0, DriverSetup.Run("probe", new WindowsSystem()));
   }
